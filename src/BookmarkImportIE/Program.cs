@@ -1,0 +1,404 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using BookmarkImport.Models;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+
+namespace BookmarkImport
+{
+    class Program
+    {
+        static int Main(string[] args)
+        {
+            bool alreadyimported = false;
+            RegistryKey reg = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Pelvitia\BookmarkImport");
+            if (reg != null)
+            {
+                var iflag = reg.GetValue("ImportFavorites");
+                reg.Close();
+                if (iflag != null)
+                {
+                    alreadyimported = true;
+                }
+            }
+            string message = "Internet Explorerのお気に入りをEdgeブラウザーで表示するように設定します。\nよろしい場合は「はい」をクリックしてください。";
+            if (alreadyimported)
+            {
+                message = "すでに本ツールを実行済ですが、もう一度実行しますか？";
+            }
+
+            if (MessageBox.Show(message, "お気に入りインポートツール", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+            {
+                return 0;
+            }
+
+            string filefullpath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Microsoft\Edge\User Data\Default\Bookmarks";
+            Bookmarks edgebm = new Bookmarks();
+            if (File.Exists(filefullpath))
+            {
+                try
+                {
+                    using (StreamReader reader = new StreamReader(filefullpath, Encoding.UTF8))
+                    {
+                        edgebm = JsonConvert.DeserializeObject<Bookmarks>(reader.ReadToEnd());
+                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.Message);
+                }
+            }
+            if (edgebm.roots == null)
+            {
+                edgebm.roots = new bookmark();
+                edgebm.roots.bookmark_bar = new datameta();
+                edgebm.roots.bookmark_bar.children = new List<datameta>();
+                edgebm.roots.bookmark_bar.date_added = GetChromeTimestamp();
+                edgebm.roots.bookmark_bar.date_modified = "0";
+                edgebm.roots.bookmark_bar.name = "お気に入りバー";
+                edgebm.roots.bookmark_bar.source = "unknown";
+                edgebm.roots.bookmark_bar.type = "folder";
+
+                edgebm.roots.other = new datameta();
+                edgebm.roots.other.children = new List<datameta>();
+                edgebm.roots.other.date_added = GetChromeTimestamp();
+                edgebm.roots.other.date_modified = "0";
+                edgebm.roots.other.name = "その他のお気に入り";
+                edgebm.roots.other.source = "unknown";
+                edgebm.roots.other.type = "folder";
+
+                edgebm.roots.synced = new datameta();
+                edgebm.roots.synced.children = new List<datameta>();
+                edgebm.roots.synced.date_added = GetChromeTimestamp();
+                edgebm.roots.synced.date_modified = "0";
+                edgebm.roots.synced.name = "モバイルのお気に入り";
+                edgebm.roots.synced.source = "unknown";
+                edgebm.roots.synced.type = "folder";
+
+                edgebm.version = 1;
+            }
+            if (edgebm.roots.bookmark_bar.children == null)
+            {
+                edgebm.roots.bookmark_bar.children = new List<datameta>();
+            }
+
+            //add jalvotia bookmarks
+            string[,] fmvinfo = new[,] {
+                { "FMVマイページ", "FMVマイページ", "https://portal.example/jump/migration/br/mypage.html" },
+                { "FMVゲーム", "FMVゲーム", "https://portal.example/jump/migration/br/game.html" },
+                { "富士通ショッピングサイト [WEB MART]", "富士通ショッピングサイト [WEB MART]", "https://portal.example/jump/migration/br/webmart.html" },
+                { "Amazon.co.jp(アマゾンジャパン)：通販 - ファッション、家電から食品まで", "Amazon.co.jp(アマゾンジャパン)：通販 - 本、ファッション、家電から食品まで", "https://portal.example/jump/migration/br/amazon.html" },
+                { "【楽天gateway】楽天のまとめサービス", "【楽天市場】日本最大級のオンラインショッピングモール", "https://portal.example/jump/migration/br/rakuten.html" }
+            };
+            List<datameta> fmvfolder = new List<datameta>();
+            for (int i = 0; i < fmvinfo.GetLength(0); i++)
+            {
+                bool addbm = true;
+                for (int j = edgebm.roots.bookmark_bar.children.Count - 1; j >= 0; j--)
+                {
+                    if (edgebm.roots.bookmark_bar.children[j].name == fmvinfo[i, 0])
+                    {
+                        Console.WriteLine("already exist: " + edgebm.roots.bookmark_bar.children[j].name);
+                        addbm = false;
+                        fmvfolder.Add(edgebm.roots.bookmark_bar.children[j]);
+                        //add fre bookmarks after pre bookmarks
+                        edgebm.roots.bookmark_bar.children.Remove(edgebm.roots.bookmark_bar.children[j]);
+                        break;
+                    }
+                }
+                if (addbm)
+                {
+                    datameta newbm = new datameta();
+                    newbm.date_added = GetChromeTimestamp();
+                    newbm.name = fmvinfo[i, 1];
+                    newbm.show_icon = false;
+                    newbm.source = "import_fre";
+                    newbm.type = "url";
+                    newbm.url = fmvinfo[i, 2];
+
+                    fmvfolder.Add(newbm);
+                    Console.WriteLine(fmvinfo[i, 1]);
+                }
+            }
+            edgebm.roots.bookmark_bar.children.InsertRange(0, fmvfolder);
+
+            //add IE bookmarks
+            string IEfavroot = Environment.GetFolderPath(Environment.SpecialFolder.Favorites);
+            premirefolder.Add("mironex お勧めのサイト");
+            premirefolder.Add("mironex パソコン活用サイト");
+            string[,] FMVexpholder = new[,]{
+                { "mironex お勧めのサイト", "JALVOTIA おすすめサイト" },
+                { "mironex パソコン活用サイト", "JALVOTIA パソコン活用サイト" }
+                };
+
+            string IEframe = "Internet Explorerのお気に入り";
+
+            for (int i = 0; i < FMVexpholder.GetLength(0); i++)
+            {
+                string path = IEfavroot + @"\" + FMVexpholder[i, 0];
+                if (Directory.Exists(path))
+                {
+                    var datam = new datameta();
+                    datam.children = new List<datameta>();
+                    datam.date_added = GetChromeTimestamp();
+                    datam.date_modified = GetChromeTimestamp();
+                    datam.name = FMVexpholder[i, 1];
+                    datam.source = "import_fre";
+                    datam.type = "folder";
+                    edgebm.roots.bookmark_bar.children.Add(datam);
+
+                    string regpath = @"Software\Microsoft\Windows\CurrentVersion\Explorer\MenuOrder\Favorites\" + FMVexpholder[i, 0];
+                    GetFavorites(path, regpath, datam.children, false);
+                }
+            }
+            var favdatam = new datameta();
+            favdatam.children = new List<datameta>();
+            favdatam.date_added = GetChromeTimestamp();
+            favdatam.date_modified = GetChromeTimestamp();
+            favdatam.name = IEframe;
+            favdatam.source = "import_fre";
+            favdatam.type = "folder";
+            edgebm.roots.bookmark_bar.children.Add(favdatam);
+
+            string regpath2 = @"Software\Microsoft\Windows\CurrentVersion\Explorer\MenuOrder\Favorites";
+            GetFavorites(IEfavroot, regpath2, favdatam.children, true);
+
+            //write json file
+            string filepath = filefullpath;
+            string json = JsonConvert.SerializeObject(edgebm, Formatting.Indented, new JsonSerializerSettings { DefaultValueHandling = DefaultValueHandling.Ignore });
+            try
+            {
+                using (StreamWriter writer = new StreamWriter(filepath, false, Encoding.UTF8))
+                {
+                    writer.Write(json);
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+                return 0;
+            }
+
+            RegistryKey regw = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Pelvitia\BookmarkImport", true);
+            if (regw != null)
+            {
+                regw.SetValue("ImportFavorites", 1);
+                regw.Close();
+            }
+            MessageBox.Show("インポートが正しく行われました。", "お気に入りインポートツール", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+            return 1;
+        }
+
+        static List<string> premirefolder = new List<string>();
+        static void GetFavorites(string rootfolder, string rootreg, List<datameta> data, bool fskip)
+        {
+            List<datameta> list = new List<datameta>();
+
+            RegistryKey regr = Registry.CurrentUser.OpenSubKey(rootreg);
+            if (regr != null)
+            {
+                Console.WriteLine("Reg exist :{0}", rootreg);
+                byte[] value = (byte[])regr.GetValue("Order");
+                regr.Close();
+                if (value != null)
+                {
+                    uint num1 = BitConverter.ToUInt32(value, 8);
+                    uint num2 = BitConverter.ToUInt32(value, 16);
+                    datameta[] dmlist = new datameta[num2];
+                    int num3 = 20;
+                    for (uint index1 = 0; index1 < num2; index1++)
+                    {
+                        uint num4 = BitConverter.ToUInt32(value, num3);
+                        uint index2 = BitConverter.ToUInt32(value, num3 + 4);
+                        if (index2 == 4294967291u)
+                        {
+                            index2 = index1;
+                        }
+                        ushort num5 = BitConverter.ToUInt16(value, num3 + 8);
+                        ushort num6 = BitConverter.ToUInt16(value, num3 + 10);
+                        uint num7 = BitConverter.ToUInt32(value, num3 + 12);
+                        uint num8 = BitConverter.ToUInt32(value, num3 + 16);
+                        ushort num9 = BitConverter.ToUInt16(value, num3 + 20);
+                        bool isfile = (num6 & 2) == 2;
+                        bool isutf16 = (num6 & 4) == 4;
+                        if (index2 < num2)
+                        {
+                            string str;
+                            int num10 = 0;
+                            if (isutf16)
+                            {
+                                //UTF-16
+                                string utf16 = Encoding.Unicode.GetString(value, num3 + 22, (int)num4 - 22);
+                                int EOS = Encoding.Unicode.GetString(value, num3 + 22, (int)num4 - 22).IndexOf('\0');
+                                str = utf16.Substring(0, EOS);
+                                num10 += (EOS + 1) * 2;
+                            }
+                            else
+                            {
+                                //Japanese code page
+                                int EOS = Encoding.GetEncoding(932).GetString(value, num3 + 22, (int)num4 - 22).IndexOf('\0');
+                                str = Encoding.GetEncoding(932).GetString(value, num3 + 22, EOS);
+                                num10 += EOS + 1;
+
+                                if ((EOS + 1) % 2 == 1)
+                                {
+                                    ++num10;
+                                }
+                            }
+                            num10 += 20;
+
+                            dmlist[(int)index2] = new datameta();
+                            if (isfile)
+                            {
+                                dmlist[(int)index2].name = Path.GetFileNameWithoutExtension(str);
+                                dmlist[(int)index2].type = "url";
+                            }
+                            else
+                            {
+                                dmlist[(int)index2].name = str;
+                                dmlist[(int)index2].type = "folder";
+                            }
+                            Console.WriteLine(string.Format("{0}: {1}: {2}", isfile, index2, str));
+                        }
+                        num3 += (int)num4;
+                        if (num3 >= (long)num1)
+                        {
+                            break;
+                        }
+                    }
+                    list.AddRange(dmlist);
+                    list.RemoveAll(s => string.IsNullOrEmpty(s.name));
+                }
+            }
+
+            try
+            {
+                foreach (string f in Directory.EnumerateDirectories(rootfolder).OrderBy(f => f))
+                {
+                    Console.WriteLine(f);
+                    bool result = false;
+                    datameta datam = null;
+                    string foldertitle = Path.GetFileName(f);
+                    if (fskip && premirefolder.Contains(foldertitle))
+                    {
+                        list.RemoveAll(s => { return (s.type == "folder" && s.name == foldertitle); });
+                        Console.WriteLine("skip folder");
+                    }
+                    else
+                    {
+                        //check already exist
+                        foreach (datameta dm in list)
+                        {
+                            if (dm.type == "folder" && dm.name == foldertitle)
+                            {
+                                dm.children = new List<datameta>();
+                                dm.date_added = GetChromeTimestamp();
+                                dm.date_modified = GetChromeTimestamp();
+                                dm.source = "import_fre";
+                                result = true;
+                                datam = dm;
+                                break;
+                            }
+                        }
+                        //add new
+                        if (!result)
+                        {
+                            datam = new datameta();
+                            datam.children = new List<datameta>();
+                            datam.date_added = GetChromeTimestamp();
+                            datam.date_modified = GetChromeTimestamp();
+                            datam.name = foldertitle;
+                            datam.source = "import_fre";
+                            datam.type = "folder";
+                            list.Add(datam);
+                            Console.WriteLine(datam.name);
+                        }
+
+                        string searchpath = rootreg + @"\" + foldertitle;
+                        GetFavorites(f, searchpath, datam.children, false);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("EnumerateDirectories exception : {0}", e.Message);
+            }
+            try
+            {
+                foreach (string f in Directory.EnumerateFiles(rootfolder).OrderBy(f => f))
+                {
+                    Console.WriteLine(f);
+                    bool result = false;
+                    datameta datam = null;
+
+                    if (Path.GetExtension(f) == ".url")
+                    {
+                        string buf = "";
+                        string url = "";
+
+                        using (StreamReader reader = new StreamReader(f))
+                        {
+                            while ((buf = reader.ReadLine()) != null)
+                            {
+                                if (buf.StartsWith("URL="))
+                                {
+                                    url = Uri.EscapeUriString(buf.Substring(4));
+                                    break;
+                                }
+                            }
+                            if (!string.IsNullOrWhiteSpace(url))
+                            {
+                                //check already exist
+                                foreach (datameta dm in list)
+                                {
+                                    if (dm.type == "url" && dm.name == Path.GetFileNameWithoutExtension(f))
+                                    {
+                                        dm.date_added = GetChromeTimestamp();
+                                        dm.show_icon = false;
+                                        dm.source = "import_fre";
+                                        dm.url = url;
+                                        result = true;
+                                        datam = dm;
+                                        break;
+                                    }
+                                }
+                                //add new
+                                if (!result)
+                                {
+                                    datam = new datameta();
+                                    datam.date_added = GetChromeTimestamp();
+                                    datam.name = Path.GetFileNameWithoutExtension(f);
+                                    datam.show_icon = false;
+                                    datam.source = "import_fre";
+                                    datam.type = "url";
+                                    datam.url = url;
+                                    list.Add(datam);
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("EnumerateFiles exception : {0}", e.Message);
+            }
+
+            list.RemoveAll(s => string.IsNullOrEmpty(s.date_added));
+            data.AddRange(list);
+
+            return;
+        }
+
+        static string GetChromeTimestamp()
+        {
+            long tm = DateTimeOffset.Now.ToFileTime() / 10;
+            return tm.ToString();
+        }
+    }
+}
