@@ -241,7 +241,7 @@ namespace BookmarkImport
                             else
                             {
                                 //Japanese code page
-                                int EOS = Encoding.GetEncoding(932).GetString(value, num3 + 22, (int)num4 - 22).IndexOf('\0');
+                                int EOS = Array.IndexOf(value, (byte)0, num3 + 22) - (num3 + 22);
                                 str = Encoding.GetEncoding(932).GetString(value, num3 + 22, EOS);
                                 num10 += EOS + 1;
 

@@ -200,6 +200,19 @@ namespace BookmarkImport.Tests
         }
 
         [Fact]
+        public void OrderNamesInCodePage932KeepTheirPlace()
+        {
+            Encoding shiftJis = Encoding.GetEncoding(932);
+            Directory.CreateDirectory(Path.Combine(dir, "ニュース"));
+            Directory.CreateDirectory(Path.Combine(dir, "Tools"));
+            WriteUrl(Path.Combine(dir, "Beta.url"), "https://beta.example/");
+            WriteUrl(Path.Combine(dir, "アルファ.url"), "https://alpha.example/");
+            SetOrder(TestOrderKey, ("Beta.url", Encoding.Unicode), ("ニュース", shiftJis), ("アルファ.url", shiftJis), ("Tools", Encoding.Unicode));
+
+            Assert.Equal(new[] { "Beta", "ニュース", "アルファ", "Tools" }, GetFavorites(dir, false).Select(c => c.name));
+        }
+
+        [Fact]
         public void SavesAndRecordsTheRunOrSaysWhyNot()
         {
             Directory.CreateDirectory(BookmarksPath);
