@@ -144,10 +144,10 @@ namespace BookmarkImport.Tests
                     File.WriteAllText(BookmarksPath, "{ not json");
                 }
                 Run(DialogResult.Yes, DialogResult.OK);
-                bookmark made = Saved().roots;
-                Assert.Equal(new[] { "お気に入りバー", "その他のお気に入り", "モバイルのお気に入り" }, new[] { made.bookmark_bar.name, made.other.name, made.synced.name });
-                Assert.Empty(made.other.children);
-                Assert.Equal(1, Saved().version);
+                Bookmarks made = Saved();
+                Assert.Equal(new[] { "お気に入りバー", "その他のお気に入り", "モバイルのお気に入り" }, new[] { made.roots.bookmark_bar.name, made.roots.other.name, made.roots.synced.name });
+                Assert.Empty(made.roots.other.children);
+                Assert.Equal(1, made.version);
             }
         }
 
