@@ -50,6 +50,7 @@ namespace BookmarkImport
                 catch (Exception e)
                 {
                     Console.WriteLine(e.Message);
+                    return 0;
                 }
             }
             if (edgebm.roots == null)
@@ -272,7 +273,7 @@ namespace BookmarkImport
                         }
                     }
                     list.AddRange(dmlist);
-                    list.RemoveAll(s => string.IsNullOrEmpty(s.name));
+                    list.RemoveAll(s => s == null || string.IsNullOrEmpty(s.name));
                 }
             }
 
@@ -347,7 +348,7 @@ namespace BookmarkImport
                             {
                                 if (buf.StartsWith("URL="))
                                 {
-                                    url = Uri.EscapeUriString(buf.Substring(4));
+                                    url = Uri.TryCreate(buf.Substring(4), UriKind.Absolute, out Uri uri) ? uri.AbsoluteUri : Uri.EscapeUriString(buf.Substring(4));
                                     break;
                                 }
                             }

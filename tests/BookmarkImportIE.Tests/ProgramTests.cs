@@ -84,11 +84,16 @@ namespace BookmarkImport.Tests
 
         // An Order value as GetFavorites reads it: its length at 8, the count at 16, and from 20 an entry an item:
         // the entry's length, the item's index, flags at 10 (2: a file, 4: UTF-16) and the name, ending in 0, at 22.
+        // An item with no name is counted but has no entry.
         static void SetOrder(string key, params (string name, Encoding encoding)[] items)
         {
             var value = new List<byte>(new byte[20]);
             for (int i = 0; i < items.Length; i++)
             {
+                if (items[i].name == null)
+                {
+                    continue;
+                }
                 byte[] name = items[i].encoding.GetBytes(items[i].name + "\0");
                 var entry = new byte[22 + name.Length];
                 BitConverter.GetBytes(entry.Length).CopyTo(entry, 0);
@@ -136,19 +141,16 @@ namespace BookmarkImport.Tests
             Assert.Contains(kept.bookmark_bar.children, c => c.name == "Mine" && c.url == "https://mine.example/");
             Assert.Equal("https://other.example/", kept.other.children.Single().url);
 
-            foreach (bool unparsable in new[] { false, true })
-            {
-                File.Delete(BookmarksPath);
-                if (unparsable)
-                {
-                    File.WriteAllText(BookmarksPath, "{ not json");
-                }
-                Run(DialogResult.Yes, DialogResult.OK);
-                Bookmarks made = Saved();
-                Assert.Equal(new[] { "お気に入りバー", "その他のお気に入り", "モバイルのお気に入り" }, new[] { made.roots.bookmark_bar.name, made.roots.other.name, made.roots.synced.name });
-                Assert.Empty(made.roots.other.children);
-                Assert.Equal(1, made.version);
-            }
+            File.WriteAllText(BookmarksPath, "{ not json");
+            Assert.Equal(0, Run(DialogResult.Yes));
+            Assert.Equal("{ not json", File.ReadAllText(BookmarksPath));
+
+            File.Delete(BookmarksPath);
+            Run(DialogResult.Yes, DialogResult.OK);
+            Bookmarks made = Saved();
+            Assert.Equal(new[] { "お気に入りバー", "その他のお気に入り", "モバイルのお気に入り" }, new[] { made.roots.bookmark_bar.name, made.roots.other.name, made.roots.synced.name });
+            Assert.Empty(made.roots.other.children);
+            Assert.Equal(1, made.version);
         }
 
         [Fact]
@@ -172,7 +174,7 @@ namespace BookmarkImport.Tests
             Directory.CreateDirectory(Path.Combine(vendor, "Sub"));
             WriteUrl(Path.Combine(vendor, "Sub", "Gamma.url"), "https://gamma.example/a b");
             WriteUrl(Path.Combine(vendor, "Alpha.url"), "https://alpha.example/");
-            WriteUrl(Path.Combine(vendor, "Beta.url"), "https://beta.example/");
+            WriteUrl(Path.Combine(vendor, "Beta.url"), "https://beta.example/?q=a%26b");
             WriteUrl(Path.Combine(vendor, "NoUrl.url"), null);
             SetOrder(VendorOrderKey, ("Beta.url", Encoding.Unicode), ("Sub", Encoding.Unicode), ("Alpha.url", Encoding.Unicode));
 
@@ -181,6 +183,7 @@ namespace BookmarkImport.Tests
             Assert.Equal("JALVOTIA おすすめサイト", folder.name);
             Assert.Equal(new[] { "Beta", "Sub", "Alpha" }, folder.children.Select(c => c.name));
             Assert.Equal("https://gamma.example/a%20b", folder.children[1].children.Single().url);
+            Assert.Equal("https://beta.example/?q=a%26b", folder.children[0].url);
         }
 
         [Fact]
@@ -192,7 +195,7 @@ namespace BookmarkImport.Tests
             WriteUrl(Path.Combine(dir, "Links", "Deep", "Deep.url"), "https://deep.example/");
             WriteUrl(Path.Combine(dir, "Able.url"), "https://able.example/");
             WriteUrl(Path.Combine(dir, "Zeta.url"), "https://zeta.example/");
-            SetOrder(TestOrderKey, ("Zeta.url", Encoding.Unicode));
+            SetOrder(TestOrderKey, (null, null), ("Zeta.url", Encoding.Unicode));
 
             List<datameta> favorites = GetFavorites(dir, true);
             Assert.Equal(new[] { "Zeta", "Links", "Able" }, favorites.Select(c => c.name));
