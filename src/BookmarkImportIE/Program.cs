@@ -208,66 +208,53 @@ namespace BookmarkImport
                 regr.Close();
                 if (value != null)
                 {
-                    uint num1 = BitConverter.ToUInt32(value, 8);
-                    uint num2 = BitConverter.ToUInt32(value, 16);
-                    datameta[] dmlist = new datameta[num2];
-                    int num3 = 20;
-                    for (uint index1 = 0; index1 < num2; index1++)
+                    uint datasize = BitConverter.ToUInt32(value, 8);
+                    uint count = BitConverter.ToUInt32(value, 16);
+                    datameta[] dmlist = new datameta[count];
+                    int offset = 20;
+                    for (uint i = 0; i < count; i++)
                     {
-                        uint num4 = BitConverter.ToUInt32(value, num3);
-                        uint index2 = BitConverter.ToUInt32(value, num3 + 4);
-                        if (index2 == 4294967291u)
+                        uint itemsize = BitConverter.ToUInt32(value, offset);
+                        uint position = BitConverter.ToUInt32(value, offset + 4);
+                        if (position == 4294967291u)
                         {
-                            index2 = index1;
+                            position = i;
                         }
-                        ushort num5 = BitConverter.ToUInt16(value, num3 + 8);
-                        ushort num6 = BitConverter.ToUInt16(value, num3 + 10);
-                        uint num7 = BitConverter.ToUInt32(value, num3 + 12);
-                        uint num8 = BitConverter.ToUInt32(value, num3 + 16);
-                        ushort num9 = BitConverter.ToUInt16(value, num3 + 20);
-                        bool isfile = (num6 & 2) == 2;
-                        bool isutf16 = (num6 & 4) == 4;
-                        if (index2 < num2)
+                        ushort flags = BitConverter.ToUInt16(value, offset + 10);
+                        bool isfile = (flags & 2) == 2;
+                        bool isutf16 = (flags & 4) == 4;
+                        if (position < count)
                         {
                             string str;
-                            int num10 = 0;
                             if (isutf16)
                             {
                                 //UTF-16
-                                string utf16 = Encoding.Unicode.GetString(value, num3 + 22, (int)num4 - 22);
-                                int EOS = Encoding.Unicode.GetString(value, num3 + 22, (int)num4 - 22).IndexOf('\0');
+                                string utf16 = Encoding.Unicode.GetString(value, offset + 22, (int)itemsize - 22);
+                                int EOS = utf16.IndexOf('\0');
                                 str = utf16.Substring(0, EOS);
-                                num10 += (EOS + 1) * 2;
                             }
                             else
                             {
                                 //Japanese code page
-                                int EOS = Array.IndexOf(value, (byte)0, num3 + 22) - (num3 + 22);
-                                str = Encoding.GetEncoding(932).GetString(value, num3 + 22, EOS);
-                                num10 += EOS + 1;
-
-                                if ((EOS + 1) % 2 == 1)
-                                {
-                                    ++num10;
-                                }
+                                int EOS = Array.IndexOf(value, (byte)0, offset + 22) - (offset + 22);
+                                str = Encoding.GetEncoding(932).GetString(value, offset + 22, EOS);
                             }
-                            num10 += 20;
 
-                            dmlist[(int)index2] = new datameta();
+                            dmlist[position] = new datameta();
                             if (isfile)
                             {
-                                dmlist[(int)index2].name = Path.GetFileNameWithoutExtension(str);
-                                dmlist[(int)index2].type = "url";
+                                dmlist[position].name = Path.GetFileNameWithoutExtension(str);
+                                dmlist[position].type = "url";
                             }
                             else
                             {
-                                dmlist[(int)index2].name = str;
-                                dmlist[(int)index2].type = "folder";
+                                dmlist[position].name = str;
+                                dmlist[position].type = "folder";
                             }
-                            Console.WriteLine(string.Format("{0}: {1}: {2}", isfile, index2, str));
+                            Console.WriteLine("{0}: {1}: {2}", isfile, position, str);
                         }
-                        num3 += (int)num4;
-                        if (num3 >= (long)num1)
+                        offset += (int)itemsize;
+                        if (offset >= datasize)
                         {
                             break;
                         }
