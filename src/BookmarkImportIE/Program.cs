@@ -95,7 +95,7 @@ namespace BookmarkImport
                 { "Amazon.co.jp(アマゾンジャパン)：通販 - ファッション、家電から食品まで", "Amazon.co.jp(アマゾンジャパン)：通販 - 本、ファッション、家電から食品まで", "https://portal.example/jump/migration/br/amazon.html" },
                 { "【楽天gateway】楽天のまとめサービス", "【楽天市場】日本最大級のオンラインショッピングモール", "https://portal.example/jump/migration/br/rakuten.html" }
             };
-            List<datameta> fmvfolder = new List<datameta>();
+            List<datameta> fmvbookmarks = new List<datameta>();
             for (int i = 0; i < fmvinfo.GetLength(0); i++)
             {
                 bool addbm = true;
@@ -105,7 +105,7 @@ namespace BookmarkImport
                     {
                         Console.WriteLine("already exist: " + edgebm.roots.bookmark_bar.children[j].name);
                         addbm = false;
-                        fmvfolder.Add(edgebm.roots.bookmark_bar.children[j]);
+                        fmvbookmarks.Add(edgebm.roots.bookmark_bar.children[j]);
                         //add fre bookmarks after pre bookmarks
                         edgebm.roots.bookmark_bar.children.Remove(edgebm.roots.bookmark_bar.children[j]);
                         break;
@@ -121,38 +121,36 @@ namespace BookmarkImport
                     newbm.type = "url";
                     newbm.url = fmvinfo[i, 2];
 
-                    fmvfolder.Add(newbm);
+                    fmvbookmarks.Add(newbm);
                     Console.WriteLine(fmvinfo[i, 1]);
                 }
             }
-            edgebm.roots.bookmark_bar.children.InsertRange(0, fmvfolder);
+            edgebm.roots.bookmark_bar.children.InsertRange(0, fmvbookmarks);
 
             //add IE bookmarks
             string IEfavroot = Environment.GetFolderPath(Environment.SpecialFolder.Favorites);
-            premirefolder.Add("mironex お勧めのサイト");
-            premirefolder.Add("mironex パソコン活用サイト");
-            string[,] FMVexpholder = new[,]{
+            premierfolder.Add("mironex お勧めのサイト");
+            premierfolder.Add("mironex パソコン活用サイト");
+            string[,] FMVfolders = new[,]{
                 { "mironex お勧めのサイト", "JALVOTIA おすすめサイト" },
                 { "mironex パソコン活用サイト", "JALVOTIA パソコン活用サイト" }
                 };
 
-            string IEframe = "Internet Explorerのお気に入り";
-
-            for (int i = 0; i < FMVexpholder.GetLength(0); i++)
+            for (int i = 0; i < FMVfolders.GetLength(0); i++)
             {
-                string path = IEfavroot + @"\" + FMVexpholder[i, 0];
+                string path = IEfavroot + @"\" + FMVfolders[i, 0];
                 if (Directory.Exists(path))
                 {
                     var datam = new datameta();
                     datam.children = new List<datameta>();
                     datam.date_added = GetChromeTimestamp();
                     datam.date_modified = GetChromeTimestamp();
-                    datam.name = FMVexpholder[i, 1];
+                    datam.name = FMVfolders[i, 1];
                     datam.source = "import_fre";
                     datam.type = "folder";
                     edgebm.roots.bookmark_bar.children.Add(datam);
 
-                    string regpath = @"Software\Microsoft\Windows\CurrentVersion\Explorer\MenuOrder\Favorites\" + FMVexpholder[i, 0];
+                    string regpath = @"Software\Microsoft\Windows\CurrentVersion\Explorer\MenuOrder\Favorites\" + FMVfolders[i, 0];
                     GetFavorites(path, regpath, datam.children, false);
                 }
             }
@@ -160,7 +158,7 @@ namespace BookmarkImport
             favdatam.children = new List<datameta>();
             favdatam.date_added = GetChromeTimestamp();
             favdatam.date_modified = GetChromeTimestamp();
-            favdatam.name = IEframe;
+            favdatam.name = "Internet Explorerのお気に入り";
             favdatam.source = "import_fre";
             favdatam.type = "folder";
             edgebm.roots.bookmark_bar.children.Add(favdatam);
@@ -195,7 +193,7 @@ namespace BookmarkImport
             return 1;
         }
 
-        static List<string> premirefolder = new List<string>();
+        static List<string> premierfolder = new List<string>();
         static void GetFavorites(string rootfolder, string rootreg, List<datameta> data, bool fskip)
         {
             List<datameta> list = new List<datameta>();
@@ -272,7 +270,7 @@ namespace BookmarkImport
                     bool result = false;
                     datameta datam = null;
                     string foldertitle = Path.GetFileName(f);
-                    if (fskip && premirefolder.Contains(foldertitle))
+                    if (fskip && premierfolder.Contains(foldertitle))
                     {
                         list.RemoveAll(s => { return (s.type == "folder" && s.name == foldertitle); });
                         Console.WriteLine("skip folder");

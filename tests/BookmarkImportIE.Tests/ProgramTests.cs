@@ -189,7 +189,7 @@ namespace BookmarkImport.Tests
         [Fact]
         public void GetFavoritesSkipsTheVendorFoldersAndFollowsTheOrder()
         {
-            ((List<string>)program.GetField("premirefolder", Hidden).GetValue(null)).AddRange(new[] { "mironex お勧めのサイト", "mironex パソコン活用サイト" });
+            ((List<string>)program.GetField("premierfolder", Hidden).GetValue(null)).AddRange(new[] { "mironex お勧めのサイト", "mironex パソコン活用サイト" });
             Directory.CreateDirectory(Path.Combine(dir, "mironex お勧めのサイト"));
             Directory.CreateDirectory(Path.Combine(dir, "Links", "Deep"));
             WriteUrl(Path.Combine(dir, "Links", "Deep", "Deep.url"), "https://deep.example/");
