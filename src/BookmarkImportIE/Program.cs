@@ -167,11 +167,10 @@ namespace BookmarkImport
             GetFavorites(IEfavroot, regpath2, favdatam.children, true);
 
             //write json file
-            string filepath = filefullpath;
             string json = JsonConvert.SerializeObject(edgebm, Formatting.Indented, new JsonSerializerSettings { DefaultValueHandling = DefaultValueHandling.Ignore });
             try
             {
-                using (StreamWriter writer = new StreamWriter(filepath, false, Encoding.UTF8))
+                using (StreamWriter writer = new StreamWriter(filefullpath, false, Encoding.UTF8))
                 {
                     writer.Write(json);
                 }
@@ -272,7 +271,7 @@ namespace BookmarkImport
                     string foldertitle = Path.GetFileName(f);
                     if (fskip && premierfolder.Contains(foldertitle))
                     {
-                        list.RemoveAll(s => { return (s.type == "folder" && s.name == foldertitle); });
+                        list.RemoveAll(s => s.type == "folder" && s.name == foldertitle);
                         Console.WriteLine("skip folder");
                     }
                     else
@@ -377,8 +376,6 @@ namespace BookmarkImport
 
             list.RemoveAll(s => string.IsNullOrEmpty(s.date_added));
             data.AddRange(list);
-
-            return;
         }
 
         static string GetChromeTimestamp()
